@@ -64,6 +64,7 @@ public static class MusicDriver
     private static AudioSource _src;
     private static string _playingKey;
     private static string _playingTrack;
+    private static string _lastPlayed;     // outlives StopOwn, for the next shuffle round
     private static bool _paused;
     private static float _fade;            // current 0..1 of our own volume
     private static float _lastTime;
@@ -563,7 +564,7 @@ public static class MusicDriver
             if (o.Pos >= o.Tracks.Count)
             {
                 o.Pos = 0;
-                if (p.shuffle) Shuffle(o.Tracks, _playingTrack);
+                if (p.shuffle) Shuffle(o.Tracks, _lastPlayed);
             }
 
             var track = o.Tracks[o.Pos];
@@ -586,7 +587,7 @@ public static class MusicDriver
             _src.volume = 0f;
             _src.Play();
             _playingKey = key;
-            _playingTrack = track;
+            _playingTrack = _lastPlayed = track;
             _paused = false;
             // Our switch fade starts full; the start of the song is faded by the per-track fade-in
             // in LateTick instead, and volume 0 keeps the first frame silent until LateTick sets

@@ -119,20 +119,15 @@ namespace ModHub
         public static GUIStyle NoWrap(GUIStyle style) => new(style) { wordWrap = false };
 
         /// <summary>
-        /// A label, a slider, the value's own text and a field where the value can be typed in
-        /// the given number format; returns the slider's or the typed value, within min..max.
+        /// A label, a slider, the value's own text, and the number in the given format.
         /// </summary>
         public static float SliderText(Rect r, string label, float value, float min, float max, string valueText, string format, float labelWidth)
         {
             GUI.Label(new Rect(r.x, r.y, labelWidth, r.height), label, LabelStyle);
             var slider = new Rect(r.x + labelWidth + 8f, r.y + r.height / 2f - 8f, r.width - labelWidth - 178f, 16f);
-            value = GUI.HorizontalSlider(slider, value, min, max);
             GUI.Label(new Rect(slider.xMax + 8f, r.y, 80f, r.height), valueText, LabelDimStyle);
-            string shown = value.ToString(format, CultureInfo.InvariantCulture);
-            string typed = GUI.TextField(new Rect(r.xMax - 74f, r.y, 74f, r.height), shown);
-            if (typed != shown && float.TryParse(typed, NumberStyles.Float, CultureInfo.InvariantCulture, out float v))
-                value = Mathf.Clamp(v, min, max);
-            return value;
+            GUI.Box(new Rect(r.xMax - 74f, r.y, 74f, r.height), value.ToString(format, CultureInfo.InvariantCulture));
+            return GUI.HorizontalSlider(slider, value, min, max);
         }
     }
 }

@@ -138,7 +138,8 @@ namespace UnityEngine
     /// </summary>
     public static class EngineLoop
     {
-        private static readonly List<(MonoBehaviour owner, IEnumerator routine)> _routines = new();
+        private static readonly List<(MonoBehaviour owner, IEnumerator routine, int started)> _routines = new();
+        private static int _frame;
         private static readonly Queue<Event> _events = new();
         public static readonly List<DrawnControl> Drawn = new();
 
@@ -146,6 +147,7 @@ namespace UnityEngine
 
         public static void RunFrame(float dt)
         {
+            _frame++;
             Time.Advance(dt);
             foreach (var b in Behaviours()) Send(b, "Update");
             StepRoutines();
@@ -174,11 +176,11 @@ namespace UnityEngine
             catch (TargetInvocationException e) { Console.WriteLine("Exception in " + c.GetType().Name + "." + message + ": " + e.InnerException); }
         }
 
-        // A routine runs to its first yield at once; later steps come after Update, and one
-        // that waits on an AsyncOperation goes on once that is done.
+        // A routine runs to its first yield at once; later steps come after Update from the next
+        // frame on, and one that waits on an AsyncOperation goes on once that is done.
         internal static Coroutine Start(MonoBehaviour owner, IEnumerator routine)
         {
-            if (routine.MoveNext()) _routines.Add((owner, routine));
+            if (routine.MoveNext()) _routines.Add((owner, routine, _frame));
             return new Coroutine();
         }
 
@@ -186,7 +188,7 @@ namespace UnityEngine
         {
             foreach (var r in _routines.ToList())
             {
-                if (r.routine.Current is AsyncOperation op && !op.isDone) continue;
+                if (r.started == _frame || r.routine.Current is AsyncOperation op && !op.isDone) continue;
                 if (r.owner == null || !r.routine.MoveNext()) _routines.Remove(r);
             }
         }
