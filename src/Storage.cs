@@ -37,18 +37,20 @@ public static class Storage
 
     private static List<string> AudioIn(string dir, SearchOption depth)
     {
-        return Directory.Exists(dir) ? Directory.GetFiles(dir, "*", depth).Where(IsAudio).ToList() : new List<string>();
+        // Sorted, so a list and an import go in the same order on every system.
+        return Directory.Exists(dir)
+            ? Directory.GetFiles(dir, "*", depth).Where(IsAudio).OrderBy(f => f, StringComparer.OrdinalIgnoreCase).ToList()
+            : new List<string>();
     }
 
     /// <summary>
-    /// Library names are relative to LibraryDir with '/' separators, sorted the same on every system.
+    /// Library names are relative to LibraryDir, with '/' separators on every system.
     /// </summary>
     public static List<string> LibraryFiles()
     {
         string root = LibraryDir;
         return AudioIn(root, SearchOption.AllDirectories)
-            .Select(f => f.Substring(root.Length + 1).Replace(Path.DirectorySeparatorChar, '/'))
-            .OrderBy(n => n, StringComparer.OrdinalIgnoreCase).ToList();
+            .Select(f => f.Substring(root.Length + 1).Replace(Path.DirectorySeparatorChar, '/')).ToList();
     }
 
     public static bool Delete(string name)
