@@ -208,7 +208,8 @@ namespace UnityEngine
 
     public static class Application
     {
-        public static bool isFocused { get; set; } = true;
+        // The stand-in's game window never loses focus.
+        public static bool isFocused => true;
         public static void OpenURL(string url) => Console.WriteLine("Open URL: " + url);
     }
 
