@@ -15,16 +15,10 @@ public static class Storage
 
     /// <summary>
     /// Under BepInEx/config rather than BepInEx/plugins, so updating the mod leaves the music alone.
+    /// The plug-in makes it and its folders at start, so the window's every-frame reads touch no disk
+    /// beyond the listing.
     /// </summary>
-    public static string Root
-    {
-        get
-        {
-            string dir = Path.Combine(Paths.ConfigPath, "MusicPlaylists");
-            Directory.CreateDirectory(dir);
-            return dir;
-        }
-    }
+    public static string Root => Path.Combine(Paths.ConfigPath, "MusicPlaylists");
 
     public static string LibraryDir => Path.Combine(Root, "music");
     public static string ImportDir => Path.Combine(Root, "Import");
