@@ -1,3 +1,5 @@
+using System.Text.RegularExpressions;
+
 namespace MusicPlaylists.Tests;
 
 /// <summary>One test a job of JOBS.md, through the host as the README starts it.</summary>
@@ -182,6 +184,12 @@ public class JobTests
         Assert.Equal(0f, m[2]["_GameMain"].Volume);
         Assert.Equal("b", m[3]["MusicPlaylists_Player"].Clip);
         Assert.Equal(0.4f, m[3]["MusicPlaylists_Player"].Volume, 0.002f);
+
+        // Shuffle: a new round never starts with the song just played.
+        g.Song("a.wav", 2).Song("b.wav", 2).Playlists("Meadows on shuffle continuous: a.wav b.wav");
+        var played = Regex.Matches(g.Run("wait 90"), @"Playing (\w)\.wav").Select(p => p.Groups[1].Value).ToList();
+        Assert.True(played.Count > 30);
+        for (int i = 1; i < played.Count; i++) Assert.NotEqual(played[i - 1], played[i]);
     }
 
     [Fact]

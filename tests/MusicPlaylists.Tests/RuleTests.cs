@@ -6,15 +6,6 @@ namespace MusicPlaylists.Tests;
 public class RuleTests
 {
     [Fact]
-    public void Shuffle_NewRoundNeverStartsWithTheSongJustPlayed()
-    {
-        var g = new Game().Song("a.wav", 2).Song("b.wav", 2).Playlists("Meadows on shuffle continuous: a.wav b.wav");
-        var played = Regex.Matches(g.Run("wait 90"), @"Playing (\w)\.wav").Select(m => m.Groups[1].Value).ToList();
-        Assert.True(played.Count > 30);
-        for (int i = 1; i < played.Count; i++) Assert.NotEqual(played[i - 1], played[i]);
-    }
-
-    [Fact]
     public void PauseBetweenSongs_NotWithNoPauses()
     {
         var g = new Game().Song("a.wav", 2).Song("b.wav", 2).Playlists("Meadows on: a.wav b.wav").Config("[Playback]; PauseSeconds = 5");
