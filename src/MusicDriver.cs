@@ -350,13 +350,12 @@ public static class MusicDriver
             {
                 // at home: at the base and in shelter, or safe at a fire;
                 // a change only counts once it has lasted HomeDelay
-                var player = p;
-                bool nearBase = IsAtBase(((Component)player).transform.position);
+                bool nearBase = IsAtBase(p.transform.position);
 
                 bool shelter = false;
-                try { shelter = _mInShelter != null && (bool)_mInShelter.Invoke(player, null); } catch { /* ignore */ }
+                try { shelter = _mInShelter != null && (bool)_mInShelter.Invoke(p, null); } catch { /* ignore */ }
                 bool fire = false;
-                try { fire = _mSafeInHome != null && (bool)_mSafeInHome.Invoke(player, null); } catch { /* ignore */ }
+                try { fire = _mSafeInHome != null && (bool)_mSafeInHome.Invoke(p, null); } catch { /* ignore */ }
 
                 // Read as (shelter and in a base area) or safe at a fire.
                 bool wanted = shelter && nearBase || fire;
