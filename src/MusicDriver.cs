@@ -634,18 +634,18 @@ public static class MusicDriver
             {
                 float len = clip.length;
                 float pos = Mathf.Clamp(_src.time, 0f, len);
-                float fIn = 1f;
+                float trackFade = 1f;
                 // Each fade is capped at a third of the clip, so fade-in and fade-out never
                 // overlap. Example: a 6 s clip with a 5 s fade-in setting fades in over 2 s.
                 float fadeIn = Mathf.Min(Plugin.FadeIn.Value, len / 3f);
-                if (fadeIn > 0.01f) fIn *= Mathf.Clamp01(pos / fadeIn);
-                float fOut = Mathf.Min(Plugin.FadeOut.Value, len / 3f);
+                if (fadeIn > 0.01f) trackFade *= Mathf.Clamp01(pos / fadeIn);
+                float fadeOut = Mathf.Min(Plugin.FadeOut.Value, len / 3f);
                 // Both fades multiply into the same factor, so a short clip can be faded in and
                 // out at once only if the caps were exceeded, which they cannot be.
-                if (fOut > 0.01f) fIn *= Mathf.Clamp01((len - pos) / fOut);
+                if (fadeOut > 0.01f) trackFade *= Mathf.Clamp01((len - pos) / fadeOut);
                 // Track volume times game music volume is capped at 1 before both fade curves are
                 // applied.
-                vol = Mathf.Min(1f, GameMusicVolume * TrackVolume(_playingTrack)) * Smooth(fIn) * Smooth(_fade);
+                vol = Mathf.Min(1f, GameMusicVolume * TrackVolume(_playingTrack)) * Smooth(trackFade) * Smooth(_fade);
             }
             _src.volume = vol;
             // the single-song preview is played separately: keep our own
