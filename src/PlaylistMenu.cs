@@ -610,7 +610,7 @@ namespace MusicPlaylists
             // Rows are TrackRowH (74) apart plus a 4 px gap, hence 78 per track.
             var content = new Rect(0, 0, area.width - 18f, Mathf.Max(pl.tracks.Count * 78f, area.height - 2f));
             _rightScroll = GUI.BeginScrollView(area, _rightScroll, content);
-            int moveUp = -1, moveDir = 0, remove = -1;
+            int moveFrom = -1, moveDir = 0, remove = -1;
             for (int i = 0; i < pl.tracks.Count; i++)
             {
                 string t = pl.tracks[i];
@@ -643,20 +643,20 @@ namespace MusicPlaylists
                 if (state != null)
                     GUI.Label(new Rect(top.xMax - 250f, top.y, 130f, top.height), state, _dimStyle);
 
-                if (HubUI.Button(new Rect(top.xMax - 116f, top.y + 3f, 34f, 34f), "^") && i > 0) { moveUp = i; moveDir = -1; }
-                if (HubUI.Button(new Rect(top.xMax - 78f, top.y + 3f, 34f, 34f), "v") && i < pl.tracks.Count - 1) { moveUp = i; moveDir = 1; }
+                if (HubUI.Button(new Rect(top.xMax - 116f, top.y + 3f, 34f, 34f), "^") && i > 0) { moveFrom = i; moveDir = -1; }
+                if (HubUI.Button(new Rect(top.xMax - 78f, top.y + 3f, 34f, 34f), "v") && i < pl.tracks.Count - 1) { moveFrom = i; moveDir = 1; }
                 if (HubUI.Button(new Rect(top.xMax - 40f, top.y + 3f, 34f, 34f), "x")) remove = i;
             }
             GUI.EndScrollView();
 
             // Moves and removals are applied after the loop and EndScrollView, so the list never
             // changes while it is being drawn. A click on "^" at the first row or "v" at the last
-            // is ignored, which keeps moveUp + moveDir inside the list.
-            if (moveUp >= 0)
+            // is ignored, which keeps moveFrom + moveDir inside the list.
+            if (moveFrom >= 0)
             {
-                string s = pl.tracks[moveUp];
-                pl.tracks[moveUp] = pl.tracks[moveUp + moveDir];
-                pl.tracks[moveUp + moveDir] = s;
+                string s = pl.tracks[moveFrom];
+                pl.tracks[moveFrom] = pl.tracks[moveFrom + moveDir];
+                pl.tracks[moveFrom + moveDir] = s;
             }
             if (remove >= 0)
             {
