@@ -43,7 +43,7 @@ namespace MusicPlaylists
         /// <summary>
         /// The same owner key is used to set and release the input block, so the release matches.
         /// </summary>
-        private const string BlockOwner = "fentafen.musicplaylists";
+        private const string BlockOwner = Plugin.Guid;
         private const float W = 1120f, H = 720f;
         private const float RowH = 52f, TrackH = 40f;
         // Playlist rows are two lines tall: the track, and a volume slider under it.
@@ -538,7 +538,7 @@ namespace MusicPlaylists
             if (MusicDriver.IsSpecial(_slot))
             {
                 // "Home" gets its own hint; every other special key gets the dungeon hint.
-                GUI.Label(new Rect(r.x, y, r.width, 44f), Loc.T(_slot == "Home" ? "home_hint" : "dungeon_hint"), _wrapDimStyle);
+                GUI.Label(new Rect(r.x, y, r.width, 44f), Loc.T(_slot == MusicDriver.Home ? "home_hint" : "dungeon_hint"), _wrapDimStyle);
                 y += 48f;
             }
             else
